@@ -4,6 +4,14 @@ using UnityEngine;
 
 namespace RefuseCarryFriend
 {
+    /// <summary>The Language setting: Auto follows the game's locale, else the system language.</summary>
+    public enum UiLanguage
+    {
+        Auto,
+        Chinese,
+        English
+    }
+
     /// <summary>
     /// Tiny UI localization helper. No resx, no dependencies — just a
     /// Chinese/English switch driven by the config `Language` setting and, when set to
