@@ -933,8 +933,9 @@ namespace RefuseCarryFriend
                 object tmp = item.Tmp.Target;
                 UnityEngine.Object uo = tmp as UnityEngine.Object;
                 // A destroyed Unity object compares equal to null through Unity's overloaded ==,
-                // even while the C# reference is still alive.
-                if (tmp == null || (uo != null && uo == null)) { LiveLabels.RemoveAt(i); continue; }
+                // even while the C# reference is still alive; the cast tests the reference itself,
+                // because the overloaded != would also call a destroyed object null.
+                if (tmp == null || ((object)uo != null && uo == null)) { LiveLabels.RemoveAt(i); continue; }
                 string translated = L10n.ConfigLabel(item.Raw);
                 // A label whose raw text has no translation in the new language is dropped from
                 // tracking.
