@@ -45,6 +45,8 @@ namespace RefuseCarryFriend.Tests
             LocalizationSettings.SelectedLocale = null;
             new Harmony(RefuseCarryPlugin.Guid).UnpatchAll(RefuseCarryPlugin.Guid);
             Host = new Host(mods);
+            // The game has run a while before anyone can be carried.
+            Host.Run("wait 1");
         }
 
         /// <summary>Runs host commands and returns what was printed since the last call.</summary>
