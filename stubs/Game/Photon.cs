@@ -16,9 +16,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
