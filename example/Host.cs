@@ -69,7 +69,6 @@ namespace RefuseCarryFriend.Example
 
         private bool Do(string[] a, string line)
         {
-            Room room = PhotonNetwork.CurrentRoom;
             switch (a[0])
             {
                 case "join":
@@ -96,7 +95,7 @@ namespace RefuseCarryFriend.Example
                     return true;
                 case "left":
                     int actor = int.Parse(a[1]);
-                    room.Players.Remove(actor);
+                    PhotonNetwork.CurrentRoom.Players.Remove(actor);
                     Despawn(p => p.photonView.OwnerActorNr == actor);
                     return true;
                 case "leave":
