@@ -10,17 +10,10 @@ namespace RefuseCarryFriend.Tests
     {
         private const string MyCarryOfBob = "sent 188 Others: 11,12,1,1";
 
-        private static Session InRoom()
-        {
-            var s = new Session("CarryFriend");
-            s.Run("join 1 11 Alice", "player 2 12 Bob", "player 3 13 Carol");
-            return s;
-        }
-
         [Fact]
         public void J7_a_player_who_announced_refusal_cannot_be_carried_until_they_allow()
         {
-            var s = InRoom();
+            var s = Session.InRoom("CarryFriend");
             Assert.DoesNotContain(MyCarryOfBob, s.Run("event 2 189 RCF1,1", "carry 12"));
             Assert.Contains(MyCarryOfBob, s.Run("event 2 189 RCF1,0", "carry 12"));
         }
@@ -28,7 +21,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void Refusal_with_another_magic_or_no_actor_is_ignored_and_leavers_and_old_rooms_are_forgotten()
         {
-            var s = InRoom();
+            var s = Session.InRoom("CarryFriend");
             s.Run("player 0 14 Scene", "event 3 189 XXX,1", "event 0 189 RCF1,1");
             Assert.Contains("sent 188 Others: 11,13,1,1", s.Run("carry 13"));
             Assert.Contains("sent 188 Others: 11,14,1,1", s.Run("carry 14"));
@@ -41,7 +34,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void J9_my_carry_of_a_refusing_player_is_blocked_with_a_notice_at_most_every_0_75_s()
         {
-            var s = InRoom();
+            var s = Session.InRoom("CarryFriend");
             string o = s.Run("event 2 189 RCF1,1", "carry 12");
             Assert.DoesNotContain("sent 188", o);
             Assert.Contains("screen: Bob refuses to be carried", o);
@@ -59,7 +52,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void Being_carried_with_R_held_while_refusing_is_blocked_with_a_local_toast_only()
         {
-            var s = InRoom();
+            var s = Session.InRoom("CarryFriend");
             s.Run("press F1", "wait 3");
             string o = s.Run("carry 12 R");
             Assert.Contains("screen: You are refusing to be carried", o);
@@ -70,7 +63,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void An_incoming_carry_is_blocked_for_the_refusing_target_who_breaks_free_and_silently_for_a_bystander()
         {
-            var s = InRoom();
+            var s = Session.InRoom("CarryFriend");
             s.Run("press F1", "wait 0.3");
             string o = s.Run("event 2 188 12,11,1,1");
             Assert.DoesNotContain("carries view 11", o);

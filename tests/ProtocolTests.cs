@@ -14,13 +14,6 @@ namespace RefuseCarryFriend.Tests
         private const string Carry = "event 2 188 12,11,1,1";
         private const string Drop = "sent 188 Others: 12,11,1,2";
 
-        private static Session InRoom()
-        {
-            var s = new Session();
-            s.Run("join 1 11 Alice", "player 2 12 Bob", "player 3 13 Carol");
-            return s;
-        }
-
         [Fact]
         public void J2_refuse_key_toggles_refusal_anywhere_with_a_toast_and_tells_the_room()
         {
@@ -38,7 +31,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void J3_a_carry_of_me_shows_the_hint_until_my_carrier_drops_me()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             Assert.Contains(Hint, s.Run(Carry));
             // Another carrier's drop, a drop of someone else and a short payload change nothing.
             Assert.DoesNotContain("screen:", s.Run("event 3 188 13,11,1,2", "event 2 188 12,13,1,2", "event 2 188 12,11,2"));
@@ -48,12 +41,12 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void Carrier_is_cleared_by_carrier_zero_leaving_a_new_client_and_after_4_s_standing()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             s.Run(Carry);
             Assert.Contains(Empty, s.Run("event 2 188 0,11,1,2"));
             s.Run(Carry);
             Assert.Contains(Empty, s.Run("leave"));
-            s = InRoom();
+            s = Session.InRoom();
             s.Run(Carry);
             LoadBalancingClient old = PhotonNetwork.NetworkingClient;
             PhotonNetwork.NetworkingClient = new LoadBalancingClient();
@@ -73,7 +66,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void J4_escape_key_breaks_free_tells_the_carrier_and_restores_the_controller()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             s.Run("set Escape Key = G", Carry, "tumble");
             PlayerController pc = PlayerController.instance;
             pc.tumbleInputDisableTimer = 3f;
@@ -89,7 +82,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void Jump_breaks_free_too_but_not_twice_within_0_2_s()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             Assert.Contains(Drop, s.Run("set Escape Key = G", Carry, "press Space"));
             // Jump comes in the frame after the next carry, 0.1 s after the break-free.
             Input.Down.Add(KeyCode.Space);
@@ -100,7 +93,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void Stand_up_is_asked_again_every_0_25_s_inside_the_retry_window_only()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             s.Run(Carry, "tumble", "press Space");
             Assert.Contains("stands up", s.Run("tumble"));
             Assert.DoesNotContain("stands up", s.Run("tumble"));
@@ -111,7 +104,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void J5_while_refusing_a_carry_of_me_breaks_free_at_once()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             string o = s.Run("press F1", "tumble", Carry);
             Assert.Contains(Drop, o);
             Assert.Contains("stands up", o);
@@ -138,7 +131,7 @@ namespace RefuseCarryFriend.Tests
         [Fact]
         public void J8_a_blocked_notice_tells_the_carrier_and_the_target_and_no_one_else()
         {
-            var s = InRoom();
+            var s = Session.InRoom();
             Assert.Contains("screen: Bob refuses to be carried", s.Run("event 2 189 RCF1,12,11,2", "wait 3"));
             Assert.Contains("screen: Carol tried to carry you — refused", s.Run("event 2 189 RCF1,11,13,2", "wait 3"));
             Assert.DoesNotContain("screen:", s.Run("event 2 189 RCF1,12,13,2"));

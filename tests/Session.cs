@@ -49,6 +49,14 @@ namespace RefuseCarryFriend.Tests
             Host.Run("wait 1");
         }
 
+        /// <summary>A fresh game in a room: me (Alice, view 11) with Bob (12) and Carol (13).</summary>
+        public static Session InRoom(params string[] mods)
+        {
+            var s = new Session(mods);
+            s.Run("join 1 11 Alice", "player 2 12 Bob", "player 3 13 Carol");
+            return s;
+        }
+
         /// <summary>Runs host commands and returns what was printed since the last call.</summary>
         public string Run(params string[] commands)
         {
