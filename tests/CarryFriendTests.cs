@@ -5,13 +5,13 @@ using Xunit;
 
 namespace RefuseCarryFriend.Tests
 {
-    /// <summary>Others' refusal (J7) and the CarryFriend intercepts (J9), with CarryFriend's behaviour running.</summary>
+    /// <summary>Others' refusal and the CarryFriend intercepts, with CarryFriend's behaviour running.</summary>
     public class CarryFriendTests
     {
         private const string MyCarryOfBob = "sent 188 Others: 11,12,1,1";
 
         [Fact]
-        public void J7_a_player_who_announced_refusal_cannot_be_carried_until_they_allow()
+        public void A_player_who_announced_refusal_cannot_be_carried_until_they_allow()
         {
             var s = Session.InRoom("CarryFriend");
             Assert.DoesNotContain(MyCarryOfBob, s.Run("event 2 189 RCF1,1", "carry 12"));
@@ -32,7 +32,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J9_my_carry_of_a_refusing_player_is_blocked_with_a_notice_at_most_every_0_75_s()
+        public void My_carry_of_a_refusing_player_is_blocked_with_a_notice_at_most_every_0_75_s()
         {
             var s = Session.InRoom("CarryFriend");
             string o = s.Run("event 2 189 RCF1,1", "carry 12");

@@ -7,7 +7,7 @@ namespace RefuseCarryFriend.Tests
     public class LoadTests
     {
         [Fact]
-        public void J1_load_binds_the_settings_hooks_both_mods_and_logs_loaded()
+        public void Load_binds_the_settings_hooks_both_mods_and_logs_loaded()
         {
             var s = new Session();
             ConfigFile cfg = s.Host.Plugin.Config;

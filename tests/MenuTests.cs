@@ -4,11 +4,11 @@ using Xunit;
 
 namespace RefuseCarryFriend.Tests
 {
-    /// <summary>The config menu's labels (J10) and the UI language (J11), with MenuLib.</summary>
+    /// <summary>The config menu's labels and the UI language, with MenuLib.</summary>
     public class MenuTests
     {
         [Fact]
-        public void J10_known_menu_labels_show_in_the_ui_language_and_follow_a_language_change()
+        public void Known_menu_labels_show_in_the_ui_language_and_follow_a_language_change()
         {
             var s = new Session("MenuLib");
             s.Run("set Language = Chinese");
@@ -30,7 +30,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J11_auto_follows_the_game_locale_then_the_system_language_and_so_do_toasts()
+        public void Auto_follows_the_game_locale_then_the_system_language_and_so_do_toasts()
         {
             var s = new Session("MenuLib");
             string Auto(string locale) => s.Run(locale, "set Language = English", "set Language = Auto", "menu Label General");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RefuseCarryFriend.Tests
 {
-    /// <summary>The carry-protocol jobs J2–J8, without CarryFriend's behaviour.</summary>
+    /// <summary>The carry protocol and breaking free, without CarryFriend's behaviour.</summary>
     public class ProtocolTests
     {
         private const string Hint = "screen: Press SPACE to break free | F1: allow / refuse being carried (now: ALLOWED)";
@@ -15,7 +15,7 @@ namespace RefuseCarryFriend.Tests
         private const string Drop = "sent 188 Others: 12,11,1,2";
 
         [Fact]
-        public void J2_refuse_key_toggles_refusal_anywhere_with_a_toast_and_tells_the_room()
+        public void Refuse_key_toggles_refusal_anywhere_with_a_toast_and_tells_the_room()
         {
             var s = new Session();
             string o = s.Run("level menu", "press F1");
@@ -29,7 +29,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J3_a_carry_of_me_shows_the_hint_until_my_carrier_drops_me()
+        public void A_carry_of_me_shows_the_hint_until_my_carrier_drops_me()
         {
             var s = Session.InRoom();
             Assert.Contains(Hint, s.Run(Carry));
@@ -64,7 +64,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J4_escape_key_breaks_free_tells_the_carrier_and_restores_the_controller()
+        public void Escape_key_breaks_free_tells_the_carrier_and_restores_the_controller()
         {
             var s = Session.InRoom();
             s.Run("set Escape Key = G", Carry, "tumble");
@@ -102,7 +102,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J5_while_refusing_a_carry_of_me_breaks_free_at_once()
+        public void While_refusing_a_carry_of_me_breaks_free_at_once()
         {
             var s = Session.InRoom();
             string o = s.Run("press F1", "tumble", Carry);
@@ -116,7 +116,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J6_a_refusing_player_announces_on_joining_every_2_5_s_and_for_a_new_view()
+        public void A_refusing_player_announces_on_joining_every_2_5_s_and_for_a_new_view()
         {
             var s = new Session();
             s.Run("press F1", "wait 3");
@@ -129,7 +129,7 @@ namespace RefuseCarryFriend.Tests
         }
 
         [Fact]
-        public void J8_a_blocked_notice_tells_the_carrier_and_the_target_and_no_one_else()
+        public void A_blocked_notice_tells_the_carrier_and_the_target_and_no_one_else()
         {
             var s = Session.InRoom();
             Assert.Contains("screen: Bob refuses to be carried", s.Run("event 2 189 RCF1,12,11,2", "wait 3"));
