@@ -760,9 +760,9 @@ namespace RefuseCarryFriend
             // This places the two-line block so its bottom sits one margin above the screen's
             // bottom edge.
             float y = Screen.height - margin - blockH;
-            float x = Screen.width * 0.5f;
-            DrawShadowed(new Rect(margin, y, x, lineH), line1, _hintStyle, _hintShadow, scale);
-            DrawShadowed(new Rect(margin, y + lineH, x, lineH), line2, _hintStyle, _hintShadow, scale);
+            float width = Screen.width * 0.5f;
+            DrawShadowed(new Rect(margin, y, width, lineH), line1, _hintStyle, _hintShadow, scale);
+            DrawShadowed(new Rect(margin, y + lineH, width, lineH), line2, _hintStyle, _hintShadow, scale);
         }
 
         private void DrawToast()
@@ -771,11 +771,10 @@ namespace RefuseCarryFriend
             int size = Mathf.RoundToInt(31f * scale);
             EnsureStyles(size);
 
-            string msg = _toastText;
             float h = size * 2f;
             float margin = 18f * scale;
             float width = Screen.width * 0.55f;
-            DrawShadowed(new Rect(margin, Screen.height * 0.5f - h * 0.5f, width, h), msg, _toastStyle, _toastShadow, scale);
+            DrawShadowed(new Rect(margin, Screen.height * 0.5f - h * 0.5f, width, h), _toastText, _toastStyle, _toastShadow, scale);
         }
 
         // 阴影效果：先画偏移的阴影，再画正文
