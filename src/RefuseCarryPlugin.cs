@@ -425,24 +425,24 @@ namespace RefuseCarryFriend
 
                 int hooked = 0;
                 // 主入口：收口拒绝
-                var m1 = AccessTools.Method(carryType, "ProcessCarryTransfer", new[] { typeof(int), typeof(int), typeof(int) });
-                if (m1 != null)
+                var processCarryTransfer = AccessTools.Method(carryType, "ProcessCarryTransfer", new[] { typeof(int), typeof(int), typeof(int) });
+                if (processCarryTransfer != null)
                 {
-                    _harmony.Patch(m1, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "ProcessCarryTransferPrefix")));
+                    _harmony.Patch(processCarryTransfer, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "ProcessCarryTransferPrefix")));
                     hooked++;
                 }
                 // 兜底：ExecuteCarryEvent
-                var m2 = AccessTools.Method(carryType, "ExecuteCarryEvent", new[] { typeof(PlayerAvatar), typeof(int), typeof(int) });
-                if (m2 != null)
+                var executeCarryEvent = AccessTools.Method(carryType, "ExecuteCarryEvent", new[] { typeof(PlayerAvatar), typeof(int), typeof(int) });
+                if (executeCarryEvent != null)
                 {
-                    _harmony.Patch(m2, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "ExecuteCarryEventPrefix")));
+                    _harmony.Patch(executeCarryEvent, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "ExecuteCarryEventPrefix")));
                     hooked++;
                 }
                 // 本地兜底：远端背起事件的处理
-                var m3 = AccessTools.Method(carryType, "HandleCarryAction", new[] { typeof(int), typeof(int), typeof(int), typeof(int) });
-                if (m3 != null)
+                var handleCarryAction = AccessTools.Method(carryType, "HandleCarryAction", new[] { typeof(int), typeof(int), typeof(int), typeof(int) });
+                if (handleCarryAction != null)
                 {
-                    _harmony.Patch(m3, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "HandleCarryActionPrefix")));
+                    _harmony.Patch(handleCarryAction, prefix: new HarmonyMethod(AccessTools.Method(typeof(RefuseCarryPlugin), "HandleCarryActionPrefix")));
                     hooked++;
                 }
 
